@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
@@ -10,7 +11,7 @@ namespace LandMass.Launcher;
 // Certificate trust and hostname validation remain enabled for this fixed endpoint.
 internal sealed class LauncherApi
 {
-    internal const string Website = "https://203.0.113.10/";
+    internal static readonly string Website = ConfigurationManager.AppSettings["Website"];
     /// <summary>
     /// One client is shared by every instance, so its settings apply to all calls.
     /// </summary>
@@ -22,7 +23,7 @@ internal sealed class LauncherApi
         // Redirects are not followed, so a 3xx status is reported as an ApiError; no cookies are
         // kept, and only the bearer token identifies the player.
         HttpClient client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false });
-        client.BaseAddress = new Uri("https://203.0.113.10/landmass/api/v1/");
+        client.BaseAddress = new Uri(Website + "landmass/api/v1/");
         client.Timeout = TimeSpan.FromSeconds(23);
         return client;
     }

@@ -397,7 +397,7 @@ namespace LandMass.Launcher
             else SetFeedback("O endereço do checkout não está disponível.", true);
         }
 
-        private void OpenWebsite(object sender, RoutedEventArgs e) { OpenBrowser("https://203.0.113.10/"); }
+        private void OpenWebsite(object sender, RoutedEventArgs e) { OpenBrowser(LauncherApi.Website); }
         private void OpenBrowser(string url)
         {
             // Shell execution lets the system open the URL in the default browser; Win32Exception
