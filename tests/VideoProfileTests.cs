@@ -21,11 +21,6 @@ public class VideoProfileTests : IDisposable
 
     public void Dispose() { File.Delete(copy); }
 
-    private string Value(string key)
-    {
-        return File.ReadAllLines(copy, Windows1252).Single(line => line.StartsWith(key + "=")).Substring(key.Length + 1);
-    }
-
     [Fact]
     public void StandardRewritesOnlyTheListedKeysThatTheFileHolds()
     {
@@ -59,6 +54,8 @@ public class VideoProfileTests : IDisposable
         var heights = new[] { 1440, 1200, 1080, 960, 864, 768, 600 };
 
         VideoProfile.Apply(copy, true);
+        string[] lines = File.ReadAllLines(copy, Windows1252);
+        string Value(string key) => lines.Single(line => line.StartsWith(key + "=")).Substring(key.Length + 1);
 
         int high = int.Parse(Value("WindowedViewportY"));
         Assert.Equal((high * 4 / 3).ToString(), Value("WindowedViewportX"));
