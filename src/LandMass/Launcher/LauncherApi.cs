@@ -8,7 +8,7 @@ using System.Web.Script.Serialization;
 
 namespace LandMass.Launcher;
 
-// Certificate trust and hostname validation remain enabled for this fixed endpoint.
+// Certificate trust and hostname validation remain enabled for the configured endpoint.
 internal sealed class LauncherApi
 {
     internal static readonly string Website = ConfigurationManager.AppSettings["Website"];
